@@ -3,8 +3,6 @@ using System.Windows.Forms;
 
 using VparLib;
 using Chilkat;
-using POP3;
-using SSL;
 
 using System.Data.SqlClient;
 
