@@ -50,6 +50,7 @@ namespace SENDEMAIL
         string sTaikhoangui = "";
         bool iSql;
         int iThumau;
+        bool bDangDung = false;
         
         public frmMain()
         {
@@ -73,10 +74,12 @@ namespace SENDEMAIL
             }
         }
         /// <summary>
-        /// Clears the single-instance flag before closing. FormClosed clears it again.
+        /// Clears the single-instance flag, when this instance holds it, before closing. FormClosed
+        /// clears it again.
         /// </summary>
         private void mnuThoat_Click(object sender, System.EventArgs e)
         {
+                if (bDangDung)
                 ftn.SQL_ExecuteNonQuery("UPDATE HT_HETHONG SET DANGDUNGEMAIL=0", strKetnoi);
                 this.Close();
             
@@ -123,7 +126,9 @@ namespace SENDEMAIL
                     catch (Exception ex)
                     {
                         System.Windows.Forms.MessageBox.Show(ex.Message);
-                        // The reader is closed only on failure. On success it is left open.
+                    }
+                    finally
+                    {
                         reader.Close();
                     }
                 }
@@ -214,11 +219,13 @@ namespace SENDEMAIL
                     iNumberTime = ftn.ObjectToInt(dtHth.Rows[0]["NUMBERTIME"]);
                     // DANGDUNGEMAIL works as a database-wide single-instance flag. When another
                     // instance holds it, Load returns before the timers' Enabled flags are set
-                    // here. tSend_Tick uses dsAcountSend, which is only filled further down, so it
-                    // stays unset on this path. Exit and FormClosed both clear the flag, including
-                    // when this instance never set it.
+                    // here, so it stops them. Exit and FormClosed clear the flag only when this
+                    // instance set it.
                     if (ftn.ObjectToInt(dtHth.Rows[0]["DANGDUNGEMAIL"])==1)
                     {
+                        tSend.Enabled = false;
+                        TimeRead.Enabled = false;
+                        chTime.Enabled = false;
                         System.Windows.Forms.MessageBox.Show("Đang có dịch vụ dùng Email");
                         return;
                     }
@@ -226,6 +233,7 @@ namespace SENDEMAIL
                     // Claims the flag so that other instances refuse to start. If the process ends
                     // without closing the form, the flag stays at 1.
                     ftn.SQL_ExecuteNonQuery("UPDATE HT_HETHONG SET DANGDUNGEMAIL=1", strKetnoi);
+                    bDangDung = true;
                  
                 }
                 else
@@ -495,8 +503,7 @@ namespace SENDEMAIL
         /// <summary>
         /// Guards against re-entry: the timer is disabled while a pass runs and is re-enabled only
         /// at the bottom. Every early "return" inside the loop leaves tSend disabled, so sending
-        /// stops until something enables it again. chTime_Tick resets the counters but does not
-        /// touch tSend.Enabled.
+        /// stops until chTime_Tick starts a new window and enables it again.
         /// </summary>
         private void tSend_Tick(object sender, System.EventArgs e)
         {
@@ -736,11 +743,12 @@ namespace SENDEMAIL
         /// <summary>
         /// Starts a new quota window every iNumberTime minutes. It rebuilds the per-account
         /// counters from PQ_NGUOIDUNG_EMAIL, which drops any count already used. It also sets
-        /// iLenhgui back to 1 so tSend_Tick will send again.
+        /// iLenhgui back to 1 and turns tSend back on so tSend_Tick will send again.
         /// </summary>
         private void chTime_Tick(object sender, System.EventArgs e)
         {
             iLenhgui=1;
+            tSend.Enabled = true;
             string s = "SELECT * FROM PQ_NGUOIDUNG_EMAIL";
             DataTable dt = ftn.DT_DataTable(s, strKetnoi);
             if (dt != null && dt.Rows.Count > 0)
@@ -756,6 +764,7 @@ namespace SENDEMAIL
 
         private void frmMain_FormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
+            if (bDangDung)
             ftn.SQL_ExecuteNonQuery("UPDATE HT_HETHONG SET DANGDUNGEMAIL=0", strKetnoi);  
         }
 
@@ -1108,9 +1117,7 @@ namespace SENDEMAIL
                             command = new SqlCommand(s, cnn, mySqlTransaction);
 
                             command.Parameters.Add("@ID_DTTC", SqlDbType.Int, 4, "ID_DTTC").Value = _iDTTC;
-                            // The HTML branch for unknown senders stores ID_LOAIMAIL 5. The other
-                            // insert branches store 3.
-                            command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 5;
+                            command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 3;
                             command.Parameters.Add("@NGUOINHAN", SqlDbType.NVarChar, 50, "NGUOINHAN").Value = sEmailNhan + "(Gui từ địa chỉ:" + sEmail + ")";
                             command.Parameters.Add("@DONGGUICC", SqlDbType.NVarChar, 200, "DONGGUICC").Value = dongguiCC;
                             command.Parameters.Add("@DONGGUIBCC", SqlDbType.NVarChar, 200, "DONGGUIBCC").Value = dongguiBCC;

@@ -152,61 +152,73 @@ namespace VparControls
             // 
             this.menuItem9.Index = 0;
             this.menuItem9.Text = "Thêm đường kẻ ngang";
+            this.menuItem9.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem6
             // 
             this.menuItem6.Index = 1;
             this.menuItem6.Text = "Thêm dòng chữ chạy";
+            this.menuItem6.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem1
             // 
             this.menuItem1.Index = 2;
             this.menuItem1.Text = "Thêm khung";
+            this.menuItem1.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem2
             // 
             this.menuItem2.Index = 3;
             this.menuItem2.Text = "Thêm nút";
+            this.menuItem2.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem3
             // 
             this.menuItem3.Index = 4;
             this.menuItem3.Text = "Thêm nút đánh dấu";
+            this.menuItem3.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem4
             // 
             this.menuItem4.Index = 5;
             this.menuItem4.Text = "Thêm nút chọn";
+            this.menuItem4.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem5
             // 
             this.menuItem5.Index = 6;
             this.menuItem5.Text = "Thêm ô nhập text";
+            this.menuItem5.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem7
             // 
             this.menuItem7.Index = 7;
             this.menuItem7.Text = "Thêm ô danh sách";
+            this.menuItem7.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem8
             // 
             this.menuItem8.Index = 8;
             this.menuItem8.Text = "Thêm ô text";
+            this.menuItem8.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem10
             // 
             this.menuItem10.Index = 9;
             this.menuItem10.Text = "Thêm link";
+            this.menuItem10.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem12
             // 
             this.menuItem12.Index = 10;
             this.menuItem12.Text = "Xóa link";
+            this.menuItem12.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem11
             // 
             this.menuItem11.Index = 11;
             this.menuItem11.Text = "Thêm ảnh từ tệp tin";
+            this.menuItem11.Click += new System.EventHandler(this.InsertObject_Click);
             // 
             // menuItem13
             // 
@@ -217,6 +229,7 @@ namespace VparControls
             // 
             this.menuItem14.Index = 13;
             this.menuItem14.Text = "Trạng thái: chỉnh sửa";
+            this.menuItem14.Click += new System.EventHandler(this.menuItem14_Click);
             // 
             // FontSize
             // 
@@ -232,41 +245,49 @@ namespace VparControls
             // 
             this.font1.Index = 0;
             this.font1.Text = "Cỡ 1";
+            this.font1.Click += new System.EventHandler(this.fontX_Click);
             // 
             // font2
             // 
             this.font2.Index = 1;
             this.font2.Text = "Cỡ 2";
+            this.font2.Click += new System.EventHandler(this.fontX_Click);
             // 
             // font3
             // 
             this.font3.Index = 2;
             this.font3.Text = "Cỡ 3";
+            this.font3.Click += new System.EventHandler(this.fontX_Click);
             // 
             // font4
             // 
             this.font4.Index = 3;
             this.font4.Text = "Cỡ 4";
+            this.font4.Click += new System.EventHandler(this.fontX_Click);
             // 
             // font5
             // 
             this.font5.Index = 4;
             this.font5.Text = "Cỡ 5";
+            this.font5.Click += new System.EventHandler(this.fontX_Click);
             // 
             // font6
             // 
             this.font6.Index = 5;
             this.font6.Text = "Cỡ 6";
+            this.font6.Click += new System.EventHandler(this.fontX_Click);
             // 
             // openFileDialog1
             // 
             this.openFileDialog1.Filter = "All file|*.*|Jpg|*.jpg|Gif|*.gif|Bmp|*.bmp|Png|*.png";
             this.openFileDialog1.Title = "Insert image";
+            this.openFileDialog1.FileOk += new System.ComponentModel.CancelEventHandler(this.openFileDialog1_FileOk);
             // 
             // openFileDialog2
             // 
             this.openFileDialog2.Filter = "Html|*.html|Htm|*.htm|Txt|*.txt|All files|*.*";
             this.openFileDialog2.Title = "Open file";
+            this.openFileDialog2.FileOk += new System.ComponentModel.CancelEventHandler(this.openFileDialog2_FileOk);
             // 
             // WebZALBEFEN
             // 
@@ -779,6 +800,7 @@ namespace VparControls
                         im.src = src;
                     }
                 }
+                _email.SetHtmlBody(_html1);
                 return _email;
             }
             catch { this.Cursor = Cursors.Default; return null; }
