@@ -39,9 +39,12 @@ namespace Chilkat
         internal MimeMessage ToMimeMessage()
         {
             MimeMessage message = new MimeMessage();
-            MailboxAddress from = MailboxAddress.Parse(From ?? "");
-            from.Name = FromName;
-            message.From.Add(from);
+            if (!string.IsNullOrEmpty(From))
+            {
+                MailboxAddress from = MailboxAddress.Parse(From);
+                from.Name = FromName;
+                message.From.Add(from);
+            }
             message.To.AddRange(to);
             message.Cc.AddRange(cc);
             message.Bcc.AddRange(bcc);
