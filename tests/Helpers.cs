@@ -146,16 +146,13 @@ namespace Tests
         }
     }
 
-    /// <summary>A small SMTP server on loopback that keeps what it receives.</summary>
-    sealed class SmtpListener : IDisposable
+    /// <summary>A line-based server on a loopback port, one client at a time, until disposed.</summary>
+    abstract class LineListener : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        public readonly List<MimeKit.MimeMessage> Mails = new List<MimeKit.MimeMessage>();
-        public readonly List<List<string>> Recipients = new List<List<string>>();
-        public string Login;
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
-        public SmtpListener()
+        protected LineListener()
         {
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -167,114 +164,110 @@ namespace Tests
             {
                 while (true)
                     using (TcpClient client = listener.AcceptTcpClient())
-                    {
-                        StreamReader r = new StreamReader(client.GetStream(), Encoding.ASCII);
-                        StreamWriter w = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                        w.WriteLine("220 test");
-                        List<string> to = new List<string>();
-                        string line;
-                        while ((line = r.ReadLine()) != null)
-                        {
-                            string cmd = line.ToUpperInvariant();
-                            if (cmd.StartsWith("EHLO")) w.WriteLine("250-test\r\n250 AUTH PLAIN");
-                            else if (cmd.StartsWith("AUTH PLAIN"))
-                            {
-                                Login = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(11).Trim())).Replace('\0', ' ').Trim();
-                                w.WriteLine("235 ok");
-                            }
-                            else if (cmd.StartsWith("RCPT")) { to.Add(line.Split('<', '>')[1]); w.WriteLine("250 ok"); }
-                            else if (cmd == "DATA")
-                            {
-                                w.WriteLine("354 go");
-                                StringBuilder data = new StringBuilder();
-                                while ((line = r.ReadLine()) != ".") data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
-                                lock (Mails)
-                                {
-                                    Mails.Add(MimeKit.MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data.ToString()))));
-                                    Recipients.Add(to);
-                                }
-                                to = new List<string>();
-                                w.WriteLine("250 ok");
-                            }
-                            else if (cmd == "QUIT") { w.WriteLine("221 bye"); break; }
-                            else w.WriteLine("250 ok");
-                        }
-                    }
+                        Talk(new StreamReader(client.GetStream(), Encoding.ASCII),
+                             new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" });
             }
             catch (Exception) { }
         }
 
+        protected abstract void Talk(StreamReader r, StreamWriter w);
+
         public void Dispose() { listener.Stop(); }
     }
 
-    /// <summary>A small POP3 server on loopback with one mailbox that takes APOP alone.</summary>
-    sealed class Pop3Listener : IDisposable
+    /// <summary>A small SMTP server on loopback that keeps what it receives.</summary>
+    sealed class SmtpListener : LineListener
     {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly List<MimeKit.MimeMessage> Mails = new List<MimeKit.MimeMessage>();
+        public readonly List<List<string>> Recipients = new List<List<string>>();
+        public string Login;
+
+        protected override void Talk(StreamReader r, StreamWriter w)
+        {
+            w.WriteLine("220 test");
+            List<string> to = new List<string>();
+            string line;
+            while ((line = r.ReadLine()) != null)
+            {
+                string cmd = line.ToUpperInvariant();
+                if (cmd.StartsWith("EHLO")) w.WriteLine("250-test\r\n250 AUTH PLAIN");
+                else if (cmd.StartsWith("AUTH PLAIN"))
+                {
+                    Login = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(11).Trim())).Replace('\0', ' ').Trim();
+                    w.WriteLine("235 ok");
+                }
+                else if (cmd.StartsWith("RCPT")) { to.Add(line.Split('<', '>')[1]); w.WriteLine("250 ok"); }
+                else if (cmd == "DATA")
+                {
+                    w.WriteLine("354 go");
+                    StringBuilder data = new StringBuilder();
+                    while ((line = r.ReadLine()) != ".") data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
+                    lock (Mails)
+                    {
+                        Mails.Add(MimeKit.MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data.ToString()))));
+                        Recipients.Add(to);
+                    }
+                    to = new List<string>();
+                    w.WriteLine("250 ok");
+                }
+                else if (cmd == "QUIT") { w.WriteLine("221 bye"); break; }
+                else w.WriteLine("250 ok");
+            }
+        }
+    }
+
+    /// <summary>A small POP3 server on loopback with one mailbox that takes APOP alone.</summary>
+    sealed class Pop3Listener : LineListener
+    {
         readonly string user, password;
         public readonly List<string> Messages = new List<string>();
-        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public Pop3Listener(string user, string password)
         {
             this.user = user;
             this.password = password;
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        void Serve()
+        protected override void Talk(StreamReader r, StreamWriter w)
         {
-            try
+            string stamp = "<" + Environment.TickCount + ".1@test>";
+            w.WriteLine("+OK ready " + stamp);
+            HashSet<int> deleted = new HashSet<int>();
+            string line;
+            while ((line = r.ReadLine()) != null)
             {
-                while (true)
-                    using (TcpClient client = listener.AcceptTcpClient())
-                    {
-                        StreamReader r = new StreamReader(client.GetStream(), Encoding.ASCII);
-                        StreamWriter w = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                        string stamp = "<" + Environment.TickCount + ".1@test>";
-                        w.WriteLine("+OK ready " + stamp);
-                        HashSet<int> deleted = new HashSet<int>();
-                        string line;
-                        while ((line = r.ReadLine()) != null)
-                        {
-                            string[] words = line.Split(' ');
-                            switch (words[0].ToUpperInvariant())
-                            {
-                                case "APOP":
-                                    string digest = string.Concat(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(stamp + password)).Select(b => b.ToString("x2")));
-                                    w.WriteLine(words[1] == user && words[2] == digest ? "+OK" : "-ERR denied");
-                                    break;
-                                case "STAT":
-                                    w.WriteLine("+OK " + Messages.Count + " " + Messages.Sum(m => m.Length));
-                                    break;
-                                case "RETR":
-                                    w.WriteLine("+OK\r\n" + string.Join("\r\n", Messages[int.Parse(words[1]) - 1].Split(new[] { "\r\n" }, StringSplitOptions.None)
-                                        .Select(l => l.StartsWith(".") ? "." + l : l)) + "\r\n.");
-                                    break;
-                                case "DELE":
-                                    deleted.Add(int.Parse(words[1]) - 1);
-                                    w.WriteLine("+OK");
-                                    break;
-                                case "NOOP":
-                                    w.WriteLine("+OK");
-                                    break;
-                                case "QUIT":
-                                    lock (Messages)
-                                        foreach (int i in deleted.OrderByDescending(i => i)) Messages.RemoveAt(i);
-                                    w.WriteLine("+OK");
-                                    break;
-                                default:
-                                    w.WriteLine("-ERR");
-                                    break;
-                            }
-                            if (words[0].ToUpperInvariant() == "QUIT") break;
-                        }
-                    }
+                string[] words = line.Split(' ');
+                switch (words[0].ToUpperInvariant())
+                {
+                    case "APOP":
+                        string digest = string.Concat(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(stamp + password)).Select(b => b.ToString("x2")));
+                        w.WriteLine(words[1] == user && words[2] == digest ? "+OK" : "-ERR denied");
+                        break;
+                    case "STAT":
+                        w.WriteLine("+OK " + Messages.Count + " " + Messages.Sum(m => m.Length));
+                        break;
+                    case "RETR":
+                        w.WriteLine("+OK\r\n" + string.Join("\r\n", Messages[int.Parse(words[1]) - 1].Split(new[] { "\r\n" }, StringSplitOptions.None)
+                            .Select(l => l.StartsWith(".") ? "." + l : l)) + "\r\n.");
+                        break;
+                    case "DELE":
+                        deleted.Add(int.Parse(words[1]) - 1);
+                        w.WriteLine("+OK");
+                        break;
+                    case "NOOP":
+                        w.WriteLine("+OK");
+                        break;
+                    case "QUIT":
+                        lock (Messages)
+                            foreach (int i in deleted.OrderByDescending(i => i)) Messages.RemoveAt(i);
+                        w.WriteLine("+OK");
+                        break;
+                    default:
+                        w.WriteLine("-ERR");
+                        break;
+                }
+                if (words[0].ToUpperInvariant() == "QUIT") break;
             }
-            catch (Exception) { }
         }
-
-        public void Dispose() { listener.Stop(); }
     }
 }

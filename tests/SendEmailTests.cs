@@ -55,7 +55,7 @@ namespace Tests
         int Queue(string recipients, string subject, string text, int directed = 0, int template = 0, string html = "")
         {
             sql.Exec("INSERT INTO TH_EMAIL(ID_DTTC,TAIKHOANGUI,EMAILCHUAGUI,DONGGUICC,DONGGUIBCC,TIEUDE,NOIDUNG,HTMLCODE,THUMAU,GUIDICHDANH,TRANGTHAI) " +
-                     "VALUES(1,1,@p0,@p1,'',@p2,@p3,@p4,@p5,@p6,0)", recipients, directed == 1 ? "" : "cc@example.test", subject, text, html, template, directed);
+                     "VALUES(1,1,@p0,@p1,REPLACE(@p1,'cc@','bcc@'),@p2,@p3,@p4,@p5,@p6,0)", recipients, directed == 1 ? "" : "cc@example.test", subject, text, html, template, directed);
             return Convert.ToInt32(sql.Value("SELECT MAX(A_TH_EMAIL) FROM TH_EMAIL"));
         }
 
@@ -232,12 +232,12 @@ namespace Tests
                 Assert.Equal("sender@example.test smtp-pw", smtp.Login);
                 MimeKit.MimeMessage first = smtp.Mails[0];
                 Assert.Equal("\"Công ty Vpar\" <sender@example.test>", first.From.ToString());
-                Assert.Equal(new[] { "a@example.test", "cc@example.test" }, smtp.Recipients[0]);
+                Assert.Equal(new[] { "a@example.test", "cc@example.test", "bcc@example.test" }, smtp.Recipients[0]);
                 Assert.Equal("Báo giá", first.Subject);
                 Assert.Contains("Dòng 1<br>Dòng 2<H5>Trân trọng<br>Vpar</H5>", first.HtmlBody);
                 MimeKit.MimePart file = first.Attachments.OfType<MimeKit.MimePart>().Single();
                 Assert.Equal("hopdong.pdf", file.FileName);
-                Assert.Equal(new[] { "b@example.test", "cc@example.test" }, smtp.Recipients[1]);
+                Assert.Equal(new[] { "b@example.test", "cc@example.test", "bcc@example.test" }, smtp.Recipients[1]);
                 Assert.Equal("Chào Khách A", smtp.Mails[2].Subject);
                 Assert.Equal("<html><body><p>Kính gửi Khách A</p></body></html>", smtp.Mails[2].HtmlBody.Trim());
                 Assert.Equal(new[] { "dt@example.test" }, smtp.Recipients[3]);
