@@ -77,20 +77,31 @@ namespace Tests
             ConnectionString = "data source=127.0.0.1," + Port + ";initial catalog=VPAR;user id=sa;password=secret;";
         }
 
+        static SqlCommand Command(SqlConnection cnn, string sql, object[] values)
+        {
+            SqlCommand command = new SqlCommand(sql, cnn);
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+            return command;
+        }
+
         public void Exec(string sql, params object[] values)
         {
             using (SqlConnection cnn = new SqlConnection(ConnectionString))
-            using (SqlCommand command = new SqlCommand(sql, cnn))
             {
-                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
                 cnn.Open();
-                command.ExecuteNonQuery();
+                Command(cnn, sql, values).ExecuteNonQuery();
             }
         }
 
-        public DataTable Rows(string sql) { return Ftn.DT_DataTable(sql, ConnectionString); }
+        public DataTable Rows(string sql, params object[] values)
+        {
+            DataTable dt = new DataTable();
+            using (SqlConnection cnn = new SqlConnection(ConnectionString))
+                new SqlDataAdapter(Command(cnn, sql, values)).Fill(dt);
+            return dt;
+        }
 
-        public object Value(string sql) { return Rows(sql).Rows[0][0]; }
+        public object Value(string sql, params object[] values) { return Rows(sql, values).Rows[0][0]; }
 
         /// <summary>The settings file that frmMain reads, in the order its CreateSQLConnect gives.</summary>
         public void WriteSettings(string file, string server = null, string password = "secret", bool express = false)

@@ -243,15 +243,15 @@ namespace Tests
                 Assert.Equal(new[] { "dt@example.test" }, smtp.Recipients[3]);
                 Assert.Equal("Chào Đối tác B", smtp.Mails[3].Subject);
 
-                DataRow row = sql.Rows("SELECT * FROM TH_EMAIL WHERE A_TH_EMAIL=" + list).Rows[0];
+                DataRow row = sql.Rows("SELECT * FROM TH_EMAIL WHERE A_TH_EMAIL=@p0", list).Rows[0];
                 Assert.Equal(1, Convert.ToInt32(row["TRANGTHAI"]));
                 Assert.Equal("", row["EMAILCHUAGUI"]);
                 Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT MIN(TRANGTHAI) FROM TH_EMAIL_KH")));
                 Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT MIN(TRANGTHAI) FROM TH_EMAIL_DTDTC")));
-                Assert.Equal(0, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL WHERE A_TH_EMAIL=" + directed)));
+                Assert.Equal(0, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL WHERE A_TH_EMAIL=@p0", directed)));
                 Repo.Call(form, "tSend_Tick", form, EventArgs.Empty);
                 Assert.Equal(4, smtp.Mails.Count);
-                Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL WHERE A_TH_EMAIL=" + directed)));
+                Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL WHERE A_TH_EMAIL=@p0", directed)));
                 Assert.Empty(dialogs.Texts);
                 form.Close();
             }

@@ -54,7 +54,7 @@ namespace Tests
                     string id = ftn.GetNewIdInTable("TH_EMAIL", "A_TH_EMAIL", "MAKS", "1.", "", sql.ConnectionString, 1);
                     Assert.StartsWith("1.", id);
                     Assert.True(ids.Add(id));
-                    Assert.Equal(0, Convert.ToInt32(sql.Value("SELECT COUNT(*) FROM TH_EMAIL WHERE MAKS='" + id + "'")));
+                    Assert.Equal(0, Convert.ToInt32(sql.Value("SELECT COUNT(*) FROM TH_EMAIL WHERE MAKS=@p0", id)));
                     sql.Exec("INSERT INTO TH_EMAIL(MAKS) VALUES(@p0)", id);
                 }
             }
