@@ -292,7 +292,7 @@ class Session(socketserver.BaseRequestHandler):
                 elif kind == 0x01:
                     reader = Reader(data)
                     reader.skip_all_headers()
-                    self.send(self.run_batch(data[reader.pos:].decode('utf-16-le')))
+                    self.send(self.execute(data[reader.pos:].decode('utf-16-le')))
                 elif kind == 0x03:
                     self.send(self.rpc(data))
                 elif kind == 0x0E:
@@ -359,9 +359,6 @@ class Session(socketserver.BaseRequestHandler):
             except (sqlite3.Error, ValueError, OverflowError) as e:
                 return out + error(50000, str(e)) + done(done_kind, 0x02)
         return out or done(done_kind)
-
-    def run_batch(self, sql):
-        return self.execute(sql)
 
     def rpc(self, data):
         reader = Reader(data)
