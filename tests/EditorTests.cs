@@ -116,10 +116,18 @@ namespace Tests
         [Fact]
         public void ToolbarAndMenusInsertSaveOpenAndSwitchEditMode()
         {
-            string picture = Image("picture.png");
+            Toolbar("NEW");
+            string picture = Image("picture.png"), created = editor.Html;
+            using (new Dialogs(ChooseFile(picture)))
+                Toolbar("OPEN");
+            Assert.Equal(created.Replace("</body>", "<IMG src=\"" + picture + "\"></body>"), editor.Html);
+            string withPicture = editor.Html;
+            using (new Dialogs())
+                Toolbar("OPEN");
+            Assert.Equal(withPicture, editor.Html);
             using (new Dialogs(ChooseFile(picture)))
                 Repo.Get<MenuItem>(editor, "menuItem11").PerformClick();
-            Assert.Contains("<IMG src=\"" + picture + "\">", editor.Html);
+            Assert.Contains("<P>&nbsp;</P><IMG src=\"" + picture + "\"><IMG src=\"" + picture + "\">", editor.Html);
 
             Toolbar("SAVEAS");
             Assert.Contains(picture, File.ReadAllText(editor.WebFile));

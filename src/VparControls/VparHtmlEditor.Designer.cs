@@ -1148,7 +1148,6 @@ namespace VparControls
                         openFileDialog1.ShowDialog();
                         object Temp = openFileDialog1.FileName;
                         object NullParam = System.Reflection.Missing.Value;
-                        WebZALBEFEN.Navigate2(ref Temp, ref NullParam, ref NullParam, ref NullParam, ref NullParam);
 
                         break;
                     case "OPENFILE":
