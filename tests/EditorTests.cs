@@ -109,6 +109,8 @@ namespace Tests
                     editor.LoadFromHttp("http://127.0.0.1:" + port + "/mau.html");
                 }
                 Assert.Contains("<p>Từ mạng</p>", editor.Html);
+                using (VparHtmlEditor notShown = new VparHtmlEditor())
+                    Assert.Contains("<P>&nbsp;</P>", notShown.Html);
                 Assert.Empty(dialogs.Texts);
             }
         }
@@ -185,7 +187,7 @@ namespace Tests
             Directory.CreateDirectory(Attachments);
             File.WriteAllText(Attachments + "/B.TXT", "x");
             Assert.True(editor.FileExistDoithumuc("D:\\old\\ATTACHMENTS\\B.TXT", ref found));
-            Assert.Equal("D:\\old\\ATTACHMENTS\\B.TXT", found);
+            Assert.Equal(Application.StartupPath.TrimEnd('\\') + "\\ATTACHMENTS\\B.TXT", found);
 
             string sub = Path.Combine(dir, "sub", "dir");
             Assert.True(editor.DirExists(sub) && Directory.Exists(sub));

@@ -192,6 +192,8 @@ namespace Tests
         public readonly List<MimeKit.MimeMessage> Mails = new List<MimeKit.MimeMessage>();
         public readonly List<List<string>> Recipients = new List<List<string>>();
         public string Login;
+        /// <summary>Recipients containing this text are refused (550).</summary>
+        public string Refused = "refused@";
 
         protected override void Talk(StreamReader r, StreamWriter w)
         {
@@ -207,6 +209,7 @@ namespace Tests
                     Login = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(11).Trim())).Replace('\0', ' ').Trim();
                     w.WriteLine("235 ok");
                 }
+                else if (cmd.StartsWith("RCPT") && Refused != null && line.Contains(Refused)) w.WriteLine("550 no such user");
                 else if (cmd.StartsWith("RCPT")) { to.Add(line.Split('<', '>')[1]); w.WriteLine("250 ok"); }
                 else if (cmd == "DATA")
                 {

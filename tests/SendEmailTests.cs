@@ -258,6 +258,36 @@ namespace Tests
         }
 
         [Fact]
+        public void RecipientsWhoseSendFailedStayQueuedForTheNextPass()
+        {
+            using (SmtpListener smtp = new SmtpListener())
+            using (Dialogs dialogs = new Dialogs())
+            {
+                AddAccount(smtp.Port);
+                int list = Queue("a@example.test,refused@example.test,c@example.test", "s", "t");
+                int directed = Queue("", "s", "t", 1);
+                sql.Exec("INSERT INTO TH_HOSOKHACHHANG(TENKHACHHANG,EMAIL) VALUES('Khách','refused@example.test')");
+                sql.Exec("INSERT INTO TH_EMAIL_KH(J_TH_EMAIL,J_HOSOKHACHHANG) VALUES(@p0,1)", directed);
+                Stubs.StubLicence.Unlocked = true;
+                frmMain form = Start();
+                Repo.Call(form, "tSend_Tick", form, EventArgs.Empty);
+                Assert.Equal(2, smtp.Mails.Count);
+                DataRow row = sql.Rows("SELECT * FROM TH_EMAIL WHERE A_TH_EMAIL=@p0", list).Rows[0];
+                Assert.Equal(0, Convert.ToInt32(row["TRANGTHAI"]));
+                Assert.Equal("refused@example.test", row["EMAILCHUAGUI"]);
+                Assert.Equal(0, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL_KH")));
+
+                smtp.Refused = null;
+                Repo.Call(form, "tSend_Tick", form, EventArgs.Empty);
+                Assert.Equal(4, smtp.Mails.Count);
+                Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL WHERE A_TH_EMAIL=@p0", list)));
+                Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT TRANGTHAI FROM TH_EMAIL_KH")));
+                Assert.Empty(dialogs.Texts);
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void QueueLargerThanTheQuotaIsSentAcrossTwoWindows()
         {
             using (SmtpListener smtp = new SmtpListener())
@@ -349,6 +379,35 @@ namespace Tests
                 DataRow file = sql.Rows("SELECT * FROM TH_EMAIL_FILE").Rows[0];
                 Assert.Equal("ATTACHED", Encoding.ASCII.GetString((byte[])file["IMAGES"]));
                 Assert.Equal("ATTACHED", File.ReadAllText(StartupDir + "/ATTACHMENTS/a.txt"));
+                Assert.Empty(dialogs.Texts);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void MailWhoseAttachmentCannotBeSavedStaysOnTheServer()
+        {
+            using (Pop3Listener pop = new Pop3Listener("me@example.test", "pop-pw"))
+            using (Dialogs dialogs = new Dialogs())
+            {
+                AddAccount(25, "me@example.test", "pop-pw", 1, pop.Port);
+                pop.Messages.Add("From: x@example.test\r\nSubject: With file\r\nDate: Mon, 14 Dec 2026 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
+                    "Content-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\nContent-Type: text/plain\r\n\r\nsee file\r\n" +
+                    "--b\r\nContent-Type: text/plain; name=a.txt\r\nContent-Disposition: attachment; filename=a.txt\r\n\r\nATTACHED\r\n--b--\r\n");
+                pop.Messages.Add("From: x@example.test\r\nSubject: Plain\r\nDate: Mon, 14 Dec 2026 11:00:00 +0000\r\n\r\nplain\r\n");
+                Stubs.StubLicence.Unlocked = true;
+                frmMain form = Start();
+                Directory.Delete(StartupDir + "/ATTACHMENTS", true);
+                Repo.Call(form, "TimeRead_Tick", form, EventArgs.Empty);
+                Assert.Single(pop.Messages);
+                Assert.Equal("Plain", sql.Value("SELECT TIEUDE FROM TH_EMAIL"));
+                Assert.Equal(1, Convert.ToInt32(sql.Value("SELECT COUNT(*) FROM TH_EMAIL_KH")));
+
+                Directory.CreateDirectory(StartupDir + "/ATTACHMENTS");
+                Repo.Call(form, "TimeRead_Tick", form, EventArgs.Empty);
+                Assert.Empty(pop.Messages);
+                Assert.Equal(2, Convert.ToInt32(sql.Value("SELECT COUNT(*) FROM TH_EMAIL")));
+                Assert.Equal("ATTACHED", Encoding.ASCII.GetString((byte[])sql.Value("SELECT IMAGES FROM TH_EMAIL_FILE")).Trim());
                 Assert.Empty(dialogs.Texts);
                 form.Close();
             }

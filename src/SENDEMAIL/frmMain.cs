@@ -254,7 +254,7 @@ namespace SENDEMAIL
                 {
             
                      // When PQ_NGUOIDUNG_EMAIL is empty, dsAcountSend stays null, and tSend_Tick
-                     // fails on the first queued mail.
+                     // sends nothing until chTime_Tick finds an account.
                      dsAcountSend = new aCountEmail[dt.Rows.Count];
                       for (int i = 0; i < dt.Rows.Count; i++)
                       {
@@ -339,9 +339,9 @@ namespace SENDEMAIL
                     bool bSSL=false;
                     bool bPOPIMAP=false;
                     int iDTTC = 0;
-                    // The return value is ignored. If the account is not found, the send goes to
-                    // an empty host and fails.
-                    GetEmailOption(_iTaikhoan, ref sHost, ref sPort, ref sUsername, ref sPassword, ref bSSL, ref bPOPIMAP, ref iDTTC);
+                    // Without its account row the mail is not sent.
+                    if (!GetEmailOption(_iTaikhoan, ref sHost, ref sPort, ref sUsername, ref sPassword, ref bSSL, ref bPOPIMAP, ref iDTTC))
+                        return false;
 
                     
                     mailman.SmtpHost = sHost;
@@ -508,7 +508,7 @@ namespace SENDEMAIL
         private void tSend_Tick(object sender, System.EventArgs e)
         {
             tSend.Enabled = false;
-            if (iLenhgui == 1)
+            if (iLenhgui == 1 && dsAcountSend != null)
             {
                 int i = 0;
                
@@ -565,10 +565,8 @@ namespace SENDEMAIL
                                         // one '|'-separated list, with a trailing '|' that gives
                                         // an empty last item.
                                         sFilename = sFilename + _file + System.IO.Path.GetFileName(ftn.ObjectToString(dt2.Rows[k]["FILENAME"])) + "|";
-                                        // The cast assumes IMAGES is a non-null byte array. A
-                                        // DBNull value throws here, and the exception is not
-                                        // caught inside tSend_Tick.
-                                        AttachFile(ftn.ObjectToString(dt2.Rows[k]["FILENAME"]), (byte[])dt2.Rows[k]["IMAGES"]);
+                                        // A null IMAGES value is written as an empty file.
+                                        AttachFile(ftn.ObjectToString(dt2.Rows[k]["FILENAME"]), dt2.Rows[k]["IMAGES"] as byte[] ?? new byte[0]);
                                     }
                                 }
 
@@ -588,14 +586,16 @@ namespace SENDEMAIL
                                 {
                                     for (int k = 0; k < dtds.Rows.Count; k++)
                                     {
-                                        // The counter goes up before the send. A failed SendMail
-                                        // still uses up quota, and the recipient row is marked
-                                        // sent (TRANGTHAI=1) whether or not the send succeeded.
+                                        // The counter goes up before the send, so a failed SendMail
+                                        // still uses up quota. The recipient row is marked sent
+                                        // (TRANGTHAI=1) only when the send succeeded; a failed one
+                                        // is tried again on a later pass.
                                         dsAcountSend[i].iNumberCount = dsAcountSend[i].iNumberCount+1;
                                            if (SendMail(ftn.ObjectToInt(dt.Rows[j]["TAIKHOANGUI"]), ftn.ObjectToString(dtds.Rows[k]["EMAIL"]), ftn.ObjectToString(dt.Rows[j]["DONGGUICC"]), ftn.ObjectToString(dt.Rows[j]["DONGGUIBCC"]), sFilename, ftn.ObjectToString(dt.Rows[j]["TIEUDE"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENKHACHHANG"])), ftn.ObjectToString(dt.Rows[j]["NOIDUNG"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENKHACHHANG"])), ftn.ObjectToString(dt.Rows[j]["HTMLCODE"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENKHACHHANG"])), ftn.ObjectToInt(dt.Rows[j]["ID_DTTC"])) == true)
-                                        { }
+                                        {
                                               s = "UPDATE TH_EMAIL_KH SET TRANGTHAI=1 WHERE A_TH_EMAIL_KH=" + ftn.ObjectToInt(dtds.Rows[k]["A_TH_EMAIL_KH"]);
                                               ftn.SQL_ExecuteNonQuery(s, strKetnoi);
+                                        }
                                               // Leaving here keeps TH_EMAIL.TRANGTHAI at 0, so the
                                               // rest of this mail's recipients are picked up on a
                                               // later pass.
@@ -619,9 +619,10 @@ namespace SENDEMAIL
                                 {
                                     dsAcountSend[i].iNumberCount = dsAcountSend[i].iNumberCount+1;
                                         if (SendMail(ftn.ObjectToInt(dt.Rows[j]["TAIKHOANGUI"]), ftn.ObjectToString(dtds.Rows[k]["EMAIL"]), ftn.ObjectToString(dt.Rows[j]["DONGGUICC"]), ftn.ObjectToString(dt.Rows[j]["DONGGUIBCC"]), sFilename, ftn.ObjectToString(dt.Rows[j]["TIEUDE"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENDTDTC"])), ftn.ObjectToString(dt.Rows[j]["NOIDUNG"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENDTDTC"])), ftn.ObjectToString(dt.Rows[j]["HTMLCODE"]).Replace("_#KH", ftn.ObjectToString(dtds.Rows[k]["TENDTDTC"])), ftn.ObjectToInt(dt.Rows[j]["ID_DTTC"])) == true)
-                                        { }
+                                        {
                                         s = "UPDATE TH_EMAIL_DTDTC SET TRANGTHAI=1 WHERE A_TH_EMAIL_DTDTC=" + ftn.ObjectToInt(dtds.Rows[k]["A_TH_EMAIL_DTDTC"]);
                                         ftn.SQL_ExecuteNonQuery(s, strKetnoi);
+                                        }
                                         if (dsAcountSend[i].iNumberCount >= iNumberEmail)
                                             return;
 
@@ -644,9 +645,12 @@ namespace SENDEMAIL
                             // In non-directed mode the pending recipients are kept as a comma list
                             // in EMAILCHUAGUI. After each send, the list is rewritten to the
                             // addresses still left, and ID_LOAIMAIL is set to 4. Example: "a,b,c"
-                            // after sending to "a" becomes "b,c". After the last one, the list is
-                            // cleared and the row is marked sent with ID_LOAIMAIL=1.
+                            // after sending to "a" becomes "b,c". An address whose send failed
+                            // stays at the front of the list for a later pass. After the last one,
+                            // when none failed, the list is cleared and the row is marked sent with
+                            // ID_LOAIMAIL=1.
                             string sEmailCha = ftn.ObjectToString(dt.Rows[j]["EMAILCHUAGUI"]);
+                            string sLoi = "";
                            
                             // String.Split always returns at least one element, so an empty
                             // EMAILCHUAGUI gives one empty address that is still passed to
@@ -661,17 +665,19 @@ namespace SENDEMAIL
                                     {
                                          
                                     }
+                                    else if (ararr[k].Length > 0)
+                                        sLoi = sLoi + ararr[k] + ",";
                                     // Here the counter goes up after the send, unlike the directed
                                     // branches above. The row's progress is saved before the quota
                                     // check, so a return loses no recipients.
                                     dsAcountSend[i].iNumberCount = dsAcountSend[i].iNumberCount + 1;
-                                    if (k == ararr.Length-1)
+                                    if (k == ararr.Length-1 && sLoi.Length == 0)
                                     {
                                         ftn.SQL_ExecuteNonQuery("UPDATE TH_EMAIL SET TRANGTHAI=1,ID_LOAIMAIL=1,EMAILCHUAGUI=N'' WHERE A_TH_EMAIL=" + ftn.ObjectToInt(dt.Rows[j]["A_TH_EMAIL"]), strKetnoi);
                                     }
                                     else
                                     {
-                                        string chaua = "";
+                                        string chaua = sLoi;
                                         for (int l = k + 1; l < ararr.Length; l++)
                                         {
                                             chaua = chaua + ararr[l] + ",";
@@ -770,8 +776,9 @@ namespace SENDEMAIL
 
         /// <summary>
         /// Downloads every message in the mailbox, newest first, and deletes each one on the server
-        /// once getEmail has stored it. An exception part way through leaves the already deleted
-        /// messages removed and the rest on the server. APOP login is always used.
+        /// once getEmail has stored it. An exception part way through still ends the session, so
+        /// the already deleted messages are removed and the rest stay on the server. APOP login is
+        /// always used.
         /// </summary>
         private int FuncReadEmail(string mailserver, int port, string username, string password, bool sll,int _iDTTC)
         {
@@ -823,6 +830,8 @@ namespace SENDEMAIL
             }
             catch (System.Exception)
             {
+                try { pop3Session.Disconnect(); }
+                catch { }
                 throw;
             }
             
@@ -1005,7 +1014,8 @@ namespace SENDEMAIL
                     SqlTransaction mySqlTransaction1 = cnn1.BeginTransaction();
                     cmmd.Transaction = mySqlTransaction1;
                     // The links and attachments commit together. On any failure they are rolled
-                    // back, but the TH_EMAIL row above is already committed.
+                    // back, the TH_EMAIL row above is removed again, and the error goes to the
+                    // caller, which then leaves the message on the server.
                     try
                     {
                     s = "INSERT INTO TH_EMAIL_KH(J_TH_EMAIL,J_HOSOKHACHHANG) VALUES(@J_TH_EMAIL,@J_HOSOKHACHHANG)";
@@ -1056,6 +1066,11 @@ namespace SENDEMAIL
                     catch (Exception)
                     {
                         mySqlTransaction1.Rollback();
+                        cmmd = new SqlCommand("DELETE FROM TH_EMAIL WHERE A_TH_EMAIL=@A_TH_EMAIL", cnn1);
+                        cmmd.Parameters.Add("@A_TH_EMAIL", SqlDbType.Int, 4, "A_TH_EMAIL").Value = iEmail;
+                        cmmd.ExecuteNonQuery();
+                        cnn1.Close();
+                        throw;
                     }
                     cnn1.Close();
 
@@ -1188,6 +1203,11 @@ namespace SENDEMAIL
                     catch (Exception)
                     {
                         mySqlTransaction1.Rollback();
+                        cmmd = new SqlCommand("DELETE FROM TH_EMAIL WHERE A_TH_EMAIL=@A_TH_EMAIL", cnn1);
+                        cmmd.Parameters.Add("@A_TH_EMAIL", SqlDbType.Int, 4, "A_TH_EMAIL").Value = iEmail;
+                        cmmd.ExecuteNonQuery();
+                        cnn1.Close();
+                        throw;
                     }
                     cnn1.Close();
                 }

@@ -666,6 +666,7 @@ namespace VparControls
                 {
                     mshtml.HTMLDocumentClass doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                     if (doc == null) CreateNewDocument();
+                    doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                     _html = "<html><body bgColor=\"" + ObjectToString(doc.bgColor) + "\">" + doc.IHTMLDocument2_get_body().innerHTML + "</body></html>";
                     return _html;
                 }
@@ -837,7 +838,7 @@ namespace VparControls
                     doe = Applicationpath() + "\\" + doe;
                     if (FileExist(doe))
                     {
-                        ra = path;
+                        ra = doe;
                     }
                     return FileExist(doe);
                 }
@@ -1160,6 +1161,7 @@ namespace VparControls
                         int FileSize = System.Convert.ToInt32(myStream.Length);
                         imgBinaryData = new byte[FileSize];
                         myStream.Read(imgBinaryData, 0, FileSize);
+                        myStream.Close();
                         NullParam = System.Reflection.Missing.Value;
                         WebZALBEFEN.Navigate2(ref Temp, ref NullParam, ref NullParam, ref NullParam, ref NullParam);
                         break;
