@@ -9,7 +9,6 @@ using System.ComponentModel;
 using mshtml;
 using System.Data.SqlClient;
 using System.Runtime.InteropServices;
-using VparCore;
 using VparLib;
 using Chilkat;
 
@@ -20,7 +19,6 @@ namespace SENDEMAIL
     public class frmMain : System.Windows.Forms.Form
     {
         VparLib.VparFunction ftn = new VparLib.VparFunction();
-        VparStr k = new VparStr();
         
         
         string strSQLFile = "";
@@ -34,14 +32,10 @@ namespace SENDEMAIL
         private System.Windows.Forms.ToolStripMenuItem mnConnect;
         private System.Windows.Forms.ToolStripMenuItem mnCauhinh;
         private System.Windows.Forms.ToolStripMenuItem mnuThoat;
-        byte[] imgBinaryData = new byte[0];
-        string sPath = null;
-        string sFileName = null;
         private System.Windows.Forms.Timer tSend;
         int iLenhgui;
 
         int iNumberEmail, iNumberTime;
-        int iCountEmailSend = 0;
         string sServerName, sDataBaseName,sTaikhoan,sMatkhau;
         private System.Windows.Forms.Timer chTime;
         private System.Windows.Forms.Timer TimeRead;
@@ -210,7 +204,6 @@ namespace SENDEMAIL
                 cnn.Open();
                 cnn.Close();
                 iLenhgui = 1;
-                iCountEmailSend = 0;
                 string s = "SELECT * FROM HT_HETHONG";
                 DataTable dtHth = ftn.DT_DataTable(s, strKetnoi);
                 if (dtHth != null && dtHth.Rows.Count > 0)
