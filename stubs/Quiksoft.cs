@@ -139,7 +139,6 @@ namespace Quiksoft.EasyMail.Parse
                     BodyParts.items.Add(new BodyPart { Format = text.IsHtml ? BodyPartFormat.HTML : BodyPartFormat.TEXT, BodyText = text.Text });
         }
 
-        public string Version { get { return message.MimeVersion == null ? "" : message.MimeVersion.ToString(); } }
         public string Subject { get { return message.Subject; } }
         public AddressList From { get; }
         public AddressList To { get { return new AddressList(message.To); } }

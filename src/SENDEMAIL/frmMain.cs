@@ -87,15 +87,10 @@ namespace SENDEMAIL
         private string CreateSQLConnect(string _sysSQLFileName)
         {
             string _sSQL = "";          
-                                 
-            string sysString = "";
-                                 
             try
             {
                 if (_sysSQLFileName == null || _sysSQLFileName.Length == 0)
                     return "";
-                sysString = "";    
-                                       
                 if (System.IO.File.Exists(_sysSQLFileName))
                 {
                     StreamReader reader = System.IO.File.OpenText(_sysSQLFileName);
@@ -111,10 +106,10 @@ namespace SENDEMAIL
                             sMatkhau = ftn.Decrypt(st, "Vpar");
                         sKieuKN = reader.ReadLine();
 
-                        String s1 = reader.ReadLine();
+                        reader.ReadLine();
                         iMau = ftn.ObjectToInt(reader.ReadLine());
-                        String s2 = reader.ReadLine();
-                        String s3 = reader.ReadLine();
+                        reader.ReadLine();
+                        reader.ReadLine();
                         iSql =ftn.ObjectToBool( reader.ReadLine());
                     }
                     catch (Exception ex)
@@ -402,8 +397,7 @@ namespace SENDEMAIL
                         try
                         {
 
-                            string sFile = sFilename;
-                            sFile = System.IO.Path.GetFullPath(sFile);
+                            string sFile = System.IO.Path.GetFullPath(sFilename);
 
 
                             if (File.Exists(sFile) == true)
@@ -814,7 +808,6 @@ namespace SENDEMAIL
                    
                     //Create EmailMessage object based on memory stream
                     Quiksoft.EasyMail.Parse.EmailMessage email = new Quiksoft.EasyMail.Parse.EmailMessage(stream);
-                    string _a = email.Version;
 
                     getEmail(email,_iDTTC,username);
                     pop3Session.DeleteMessage(x);
@@ -844,17 +837,10 @@ namespace SENDEMAIL
             string dongguiBCC = "";
             string sEmailNhan = "";
             string nTieude="";
-            string nNoidung ="";
-            string nEmailNhan="";
-            string sHtmlPath = "";
             string sHtmlCode = "";
             string sEmailIncludeName="";
             string nguonthongtin="TEXT";
             DateTime nNgaygui=DateTime.Now;
-            int iIDTTC = 0;
-            string filePath=sHtmlPath;
-            string maGui = "NEW";
-            int iLoai=0;
             int iHoSoDTDTC =0;
             int iHosoKH=0;
             int iEmail=0;
@@ -890,7 +876,7 @@ namespace SENDEMAIL
          Quiksoft.EasyMail.Parse.MailDate _zalbefenSentDate = _zalbefenEmail.Date;
          
          // The sent date is stored as UTC.
-         nNgaygui = Convert.ToDateTime(_zalbefenSentDate.Date.ToUniversalTime());
+         nNgaygui = _zalbefenSentDate.Date.ToUniversalTime();
 
 
            // Get HTML mail body
@@ -1036,7 +1022,6 @@ namespace SENDEMAIL
                             // Opens the saved file read-only through the dialog's OpenFile.
                             System.Windows.Forms.OpenFileDialog m_Dialog = new System.Windows.Forms.OpenFileDialog();
                             m_Dialog.FileName = savePath;
-                            System.IO.FileInfo fi = new System.IO.FileInfo(savePath);
                        System.IO.Stream fs = m_Dialog.OpenFile();
                       int len = Convert.ToInt32(fs.Length);
                         byte[] alldata = new byte[len];
@@ -1073,7 +1058,6 @@ namespace SENDEMAIL
                 else
                 {
 
-                    iIDTTC = 0;
                     iHosoKH = 0;
                  string   sIDTimMaGui = "";
                     if (nguonthongtin == "TEXT")
@@ -1175,7 +1159,6 @@ namespace SENDEMAIL
                               System.Windows.Forms.OpenFileDialog m_Dialog = new System.Windows.Forms.OpenFileDialog();
 
                         m_Dialog.FileName = savePath;
-                        System.IO.FileInfo fi = new System.IO.FileInfo(savePath);
                         System.IO.Stream fs = m_Dialog.OpenFile();
                          int len = Convert.ToInt32(fs.Length);
                          byte[] alldata = new byte[len];
@@ -1214,7 +1197,6 @@ namespace SENDEMAIL
         private void TimeRead_Tick(object sender, EventArgs e)
         {
             TimeRead.Enabled = false;
-            int _iCountNewEmail = 0;
             string popserver = "";
             string username = "";
             string password = "";
@@ -1227,9 +1209,6 @@ namespace SENDEMAIL
                       
                for (int i = 0; i < dt.Rows.Count;i++)
                {
-                   popserver = ftn.ObjectToString(dt.Rows[i]["SMTPSERVER"]);
-                   port = ftn.ObjectToInt(dt.Rows[i]["SMTPPORT"]);
-                   // The POP server and port replace the SMTP values read just before.
                    popserver = ftn.ObjectToString(dt.Rows[i]["POPSERVER"]);
                    port = ftn.ObjectToInt(dt.Rows[i]["POPPORT"]);
                    username = ftn.ObjectToString(dt.Rows[i]["USEREMAIL"]);
@@ -1237,12 +1216,10 @@ namespace SENDEMAIL
                    if(ftn.CheckLength(password))
                    password = ftn.Decrypt(password, "Vpar");
                    lbL = ftn.ObjectToBool(dt.Rows[i]["SSL"],true);
-                   bool bPopImap = ftn.ObjectToBool(dt.Rows[i]["POPIMAP"], false);
-                   string _sFrom = ftn.ObjectToString(dt.Rows[i]["EMAIL"]);
                    int iDTTC = ftn.ObjectToInt(dt.Rows[i]["ID_DTTC"]);
                try
                {
-                   _iCountNewEmail = FuncReadEmail(popserver, port, username, password, lbL, iDTTC);
+                   FuncReadEmail(popserver, port, username, password, lbL, iDTTC);
                }
                catch (Exception)
                {
