@@ -308,9 +308,9 @@ namespace SENDEMAIL
                   try 
                   {
  
-                    string sss = _Nguoinhan + _CC + _BCC;
+                    string sAllRecipients = _Nguoinhan + _CC + _BCC;
 
-                      if ( sss== null || sss.Length==0)
+                      if ( sAllRecipients== null || sAllRecipients.Length==0)
                       {
                           MessageBox.Show(this, "Bạn chưa xác định người nhận", "Gửi email", MessageBoxButtons.OK, MessageBoxIcon.Error);
                           return false;
@@ -642,36 +642,36 @@ namespace SENDEMAIL
                             // String.Split always returns at least one element, so an empty
                             // EMAILCHUAGUI gives one empty address that is still passed to
                             // SendMail.
-                            string[] ararr = sEmailCha.Split(',');
-                            if (ararr.Length > 0)
+                            string[] dsEmail = sEmailCha.Split(',');
+                            if (dsEmail.Length > 0)
                             {
-                                for (int k = 0; k < ararr.Length; k++)
+                                for (int k = 0; k < dsEmail.Length; k++)
                                     {
                                       
-                                        if (SendMail(ftn.ObjectToInt(dt.Rows[j]["TAIKHOANGUI"]), ararr[k], ftn.ObjectToString(dt.Rows[j]["DONGGUICC"]), ftn.ObjectToString(dt.Rows[j]["DONGGUIBCC"]), sFilename, ftn.ObjectToString(dt.Rows[j]["TIEUDE"]), ftn.ObjectToString(dt.Rows[j]["NOIDUNG"]), ftn.ObjectToString(dt.Rows[j]["HTMLCODE"]), ftn.ObjectToInt(dt.Rows[j]["ID_DTTC"])) == true)
+                                        if (SendMail(ftn.ObjectToInt(dt.Rows[j]["TAIKHOANGUI"]), dsEmail[k], ftn.ObjectToString(dt.Rows[j]["DONGGUICC"]), ftn.ObjectToString(dt.Rows[j]["DONGGUIBCC"]), sFilename, ftn.ObjectToString(dt.Rows[j]["TIEUDE"]), ftn.ObjectToString(dt.Rows[j]["NOIDUNG"]), ftn.ObjectToString(dt.Rows[j]["HTMLCODE"]), ftn.ObjectToInt(dt.Rows[j]["ID_DTTC"])) == true)
                                     {
                                          
                                     }
-                                    else if (ararr[k].Length > 0)
-                                        sLoi = sLoi + ararr[k] + ",";
+                                    else if (dsEmail[k].Length > 0)
+                                        sLoi = sLoi + dsEmail[k] + ",";
                                     // Here the counter goes up after the send, unlike the directed
                                     // branches above. The row's progress is saved before the quota
                                     // check, so a return loses no recipients.
                                     dsAcountSend[i].iNumberCount = dsAcountSend[i].iNumberCount + 1;
-                                    if (k == ararr.Length-1 && sLoi.Length == 0)
+                                    if (k == dsEmail.Length-1 && sLoi.Length == 0)
                                     {
                                         ftn.SQL_ExecuteNonQuery("UPDATE TH_EMAIL SET TRANGTHAI=1,ID_LOAIMAIL=1,EMAILCHUAGUI=N'' WHERE A_TH_EMAIL=" + ftn.ObjectToInt(dt.Rows[j]["A_TH_EMAIL"]), strKetnoi);
                                     }
                                     else
                                     {
-                                        string chaua = sLoi;
-                                        for (int l = k + 1; l < ararr.Length; l++)
+                                        string sChuagui = sLoi;
+                                        for (int l = k + 1; l < dsEmail.Length; l++)
                                         {
-                                            chaua = chaua + ararr[l] + ",";
+                                            sChuagui = sChuagui + dsEmail[l] + ",";
                                         }
-                                        chaua = chaua.TrimEnd(',');
+                                        sChuagui = sChuagui.TrimEnd(',');
 
-                                        ftn.SQL_ExecuteNonQuery("UPDATE TH_EMAIL SET EMAILCHUAGUI=N'" + chaua.Replace("'", "''") + "',ID_LOAIMAIL=4 WHERE A_TH_EMAIL=" + ftn.ObjectToInt(dt.Rows[j]["A_TH_EMAIL"]), strKetnoi);
+                                        ftn.SQL_ExecuteNonQuery("UPDATE TH_EMAIL SET EMAILCHUAGUI=N'" + sChuagui.Replace("'", "''") + "',ID_LOAIMAIL=4 WHERE A_TH_EMAIL=" + ftn.ObjectToInt(dt.Rows[j]["A_TH_EMAIL"]), strKetnoi);
                                     }
                                     if (dsAcountSend[i].iNumberCount >= iNumberEmail)
                                         return;
@@ -767,7 +767,7 @@ namespace SENDEMAIL
         /// the already deleted messages are removed and the rest stay on the server. APOP login is
         /// always used.
         /// </summary>
-        private int FuncReadEmail(string mailserver, int port, string username, string password, bool sll,int _iDTTC)
+        private int FuncReadEmail(string mailserver, int port, string username, string password, bool ssl,int _iDTTC)
         {
             //ParseNET
             Quiksoft.EasyMail.Parse.License.Key = "QUIKSOFT_LICENSE_KEY";
@@ -785,7 +785,7 @@ namespace SENDEMAIL
                 //Setup our memory stream for message downloads
                 System.IO.MemoryStream stream = new System.IO.MemoryStream();
                 //Connect to POP3 server with or without SSL
-                if (sll)
+                if (ssl)
                 {
                     pop3Session.Connect(mailserver, port, sslLayer.GetInterface());
                 }
@@ -1201,7 +1201,7 @@ namespace SENDEMAIL
             string username = "";
             string password = "";
             int port = 0;
-            bool lbL = false;
+            bool bSSL = false;
                   string s = "SELECT * FROM PQ_NGUOIDUNG_EMAIL WHERE TUDONGNHANEMAIL=1 ";
                   DataTable dt = ftn.DT_DataTable(s, strKetnoi);
                   if (dt != null && dt.Rows.Count > 0)
@@ -1215,11 +1215,11 @@ namespace SENDEMAIL
                    password = ftn.ObjectToString(dt.Rows[i]["PASSWORD"]);
                    if(ftn.CheckLength(password))
                    password = ftn.Decrypt(password, "Vpar");
-                   lbL = ftn.ObjectToBool(dt.Rows[i]["SSL"],true);
+                   bSSL = ftn.ObjectToBool(dt.Rows[i]["SSL"],true);
                    int iDTTC = ftn.ObjectToInt(dt.Rows[i]["ID_DTTC"]);
                try
                {
-                   FuncReadEmail(popserver, port, username, password, lbL, iDTTC);
+                   FuncReadEmail(popserver, port, username, password, bSSL, iDTTC);
                }
                catch (Exception)
                {
