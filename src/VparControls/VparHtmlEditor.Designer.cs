@@ -724,7 +724,6 @@ namespace VparControls
                 string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
-                    string spath = im.src;
                     string src = im.src;
                     src = src.Replace("file:///", "");
                     src = src.Replace("%20", " ");
@@ -776,7 +775,6 @@ namespace VparControls
                 string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
-                    string spath = im.src;
                     string src = im.src;
                     src = src.Replace("file:///", "");
                     src = src.Replace("%20", " ");
@@ -830,17 +828,17 @@ namespace VparControls
             }
             else
             {
-                string doe = path.ToUpper();
-                int dem = doe.IndexOf("ATTACHMENTS");
-                if (dem > 0)
+                string sPath = path.ToUpper();
+                int iPos = sPath.IndexOf("ATTACHMENTS");
+                if (iPos > 0)
                 {
-                    doe = doe.Substring(dem);
-                    doe = Applicationpath() + "\\" + doe;
-                    if (FileExist(doe))
+                    sPath = sPath.Substring(iPos);
+                    sPath = Applicationpath() + "\\" + sPath;
+                    if (FileExist(sPath))
                     {
-                        ra = doe;
+                        ra = sPath;
                     }
-                    return FileExist(doe);
+                    return FileExist(sPath);
                 }
                 else
                 { return false; }
@@ -891,7 +889,7 @@ namespace VparControls
         {
 
             string filename = filenamex;
-            string fileE;
+            string sFileName;
             if (FileExist(filename))
             {
                 try
@@ -900,8 +898,8 @@ namespace VparControls
                 }
                 catch
                 {
-                    fileE = System.IO.Path.GetFileName(filename);
-                    filename = System.IO.Path.GetTempPath().TrimEnd('\\') + "\\" + fileE;
+                    sFileName = System.IO.Path.GetFileName(filename);
+                    filename = System.IO.Path.GetTempPath().TrimEnd('\\') + "\\" + sFileName;
                     filename = System.IO.Path.GetFullPath(filename);
                 }
             }
@@ -1052,11 +1050,11 @@ namespace VparControls
         {
             try
             {
-                string loi = FileName;
-                if (loi == null || loi.Length == 0) loi = "CRM_VE.HTML";
+                string sFileName = FileName;
+                if (sFileName == null || sFileName.Length == 0) sFileName = "CRM_VE.HTML";
                 if (this.DesignMode) return;
                 if (!System.IO.Directory.Exists(Applicationpath() + "\\ATTACHMENTS")) System.IO.Directory.CreateDirectory(Applicationpath() + "\\ATTACHMENTS");
-                string filename = Applicationpath() + "\\ATTACHMENTS\\" + loi;
+                string filename = Applicationpath() + "\\ATTACHMENTS\\" + sFileName;
                 filename = System.IO.Path.GetFullPath(filename);
                 if (System.IO.File.Exists(filename))
                 {
@@ -1125,13 +1123,13 @@ namespace VparControls
                 mshtml.HTMLDocumentClass doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
 
                 object userIn = e.Button.Tag;
-                string doeTag = "";
-                if (userIn != null) doeTag = userIn.ToString();
-                if (doeTag == null) doeTag = "";
-                doeTag = doeTag.ToUpper();
+                string sTag = "";
+                if (userIn != null) sTag = userIn.ToString();
+                if (sTag == null) sTag = "";
+                sTag = sTag.ToUpper();
                 userIn = null;
-                if (_designMode.ToUpper() != "ON" && doeTag != "SAVEAS" && doeTag != "NEW" && doeTag != "OPENFILE" && doeTag != "INSERTOBJ") return;
-                switch (doeTag)
+                if (_designMode.ToUpper() != "ON" && sTag != "SAVEAS" && sTag != "NEW" && sTag != "OPENFILE" && sTag != "INSERTOBJ") return;
+                switch (sTag)
                 {
                     case "INSERTOBJ":
                         try
@@ -1155,7 +1153,6 @@ namespace VparControls
                         openFileDialog2.ShowDialog();
                         Temp = openFileDialog2.FileName;
                         this.sPathFile = openFileDialog2.FileName;
-                        System.IO.FileInfo TheFile = new System.IO.FileInfo(openFileDialog2.FileName);
 
                         System.IO.Stream myStream = openFileDialog2.OpenFile();
                         int FileSize = System.Convert.ToInt32(myStream.Length);
@@ -1240,15 +1237,15 @@ namespace VparControls
                     case "PASTE":
                         try
                         {
-                            System.Windows.Forms.IDataObject iDataX = Clipboard.GetDataObject();
-                            if (iDataX.GetDataPresent(DataFormats.Bitmap))
+                            System.Windows.Forms.IDataObject iData = Clipboard.GetDataObject();
+                            if (iData.GetDataPresent(DataFormats.Bitmap))
                             {
-                                Bitmap currentImageZ = (Bitmap)iDataX.GetData(DataFormats.Bitmap);
-                                string CurDir = Applicationpath() + "\\ATTACHMENTS\\" + System.DateTime.Now.ToString("ddhhmmss") + ".jpg";
-                                CurDir = SaveObjImageToFile(currentImageZ, CurDir);
-                                if (CurDir.Length > 0 && System.IO.File.Exists(CurDir))
+                                Bitmap currentImage = (Bitmap)iData.GetData(DataFormats.Bitmap);
+                                string sImageFile = Applicationpath() + "\\ATTACHMENTS\\" + System.DateTime.Now.ToString("ddhhmmss") + ".jpg";
+                                sImageFile = SaveObjImageToFile(currentImage, sImageFile);
+                                if (sImageFile.Length > 0 && System.IO.File.Exists(sImageFile))
                                 {
-                                    userIn = CurDir;
+                                    userIn = sImageFile;
                                     doc.execCommand("InsertImage", false, userIn);
                                 }
                             }
