@@ -917,17 +917,14 @@ namespace SENDEMAIL
                                           VALUES(@ID_DTTC,@ID_LOAIMAIL,@NGUOINHAN,@DONGGUICC,@DONGGUIBCC,@TIEUDE,@NGAYGUI,@NOIDUNG,@TRANGTHAI,@MAKS)";
                         SqlConnection cnn = new SqlConnection(strKetnoi);
                         cnn.Open();
-                        SqlCommand command = new SqlCommand();
-                        command.Connection = cnn;
                         SqlTransaction mySqlTransaction = cnn.BeginTransaction();
-                        command.Transaction = mySqlTransaction;
 
                         // MAKS is a new key with the account's ID_DTTC followed by a dot as its
                         // prefix. It is used below to find the inserted row's identity again.
                         sIDTimMaGui = ftn.GetNewIdInTable("TH_EMAIL", "A_TH_EMAIL", "MAKS", _iDTTC.ToString() + ".", "", strKetnoi, 1);
 
                             // Insert some data
-                            command = new SqlCommand(s, cnn, mySqlTransaction);
+                            SqlCommand command = new SqlCommand(s, cnn, mySqlTransaction);
 
                             command.Parameters.Add("@ID_DTTC", SqlDbType.Int, 4, "ID_DTTC").Value = _iDTTC;
                             command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 3;
@@ -951,14 +948,11 @@ namespace SENDEMAIL
                                           VALUES(@ID_DTTC,@ID_LOAIMAIL,@NGUOINHAN,@DONGGUICC,@DONGGUIBCC,@TIEUDE,@NGAYGUI,@HTMLCODE,@TRANGTHAI,@MAKS,@THUMAU,@NOIDUNG)";
                         SqlConnection cnn = new SqlConnection(strKetnoi);
                         cnn.Open();
-                        SqlCommand command = new SqlCommand();
-                        command.Connection = cnn;
                         SqlTransaction mySqlTransaction = cnn.BeginTransaction();
-                        command.Transaction = mySqlTransaction;
                         sIDTimMaGui = ftn.GetNewIdInTable("TH_EMAIL", "A_TH_EMAIL", "MAKS", _iDTTC.ToString() + ".", "", strKetnoi, 1);
 
                             // Insert some data
-                            command = new SqlCommand(s, cnn, mySqlTransaction);
+                            SqlCommand command = new SqlCommand(s, cnn, mySqlTransaction);
 
                             command.Parameters.Add("@ID_DTTC", SqlDbType.Int, 4, "ID_DTTC").Value = _iDTTC;
                             command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 3;
@@ -988,10 +982,8 @@ namespace SENDEMAIL
                     }
                     SqlConnection cnn1 = new SqlConnection(strKetnoi);
                     cnn1.Open();
-                    SqlCommand cmmd = new SqlCommand();
-                    cmmd.Connection = cnn1;
+                    SqlCommand cmmd;
                     SqlTransaction mySqlTransaction1 = cnn1.BeginTransaction();
-                    cmmd.Transaction = mySqlTransaction1;
                     // The links and attachments commit together. On any failure they are rolled
                     // back, the TH_EMAIL row above is removed again, and the error goes to the
                     // caller, which then leaves the message on the server.
@@ -1066,17 +1058,14 @@ namespace SENDEMAIL
                                           VALUES(@ID_DTTC,@ID_LOAIMAIL,@NGUOINHAN,@DONGGUICC,@DONGGUIBCC,@TIEUDE,@NGAYGUI,@NOIDUNG,@TRANGTHAI,@MAKS)";
                         SqlConnection cnn = new SqlConnection(strKetnoi);
                         cnn.Open();
-                        SqlCommand command = new SqlCommand();
-                        command.Connection = cnn;
                         SqlTransaction mySqlTransaction = cnn.BeginTransaction();
-                        command.Transaction = mySqlTransaction;
 
 
 
                         sIDTimMaGui = ftn.GetNewIdInTable("TH_EMAIL", "A_TH_EMAIL", "MAKS", _iDTTC.ToString() + ".", "", strKetnoi, 1);
 
                             // Insert some data
-                            command = new SqlCommand(s, cnn, mySqlTransaction);
+                            SqlCommand command = new SqlCommand(s, cnn, mySqlTransaction);
 
                             command.Parameters.Add("@ID_DTTC", SqlDbType.Int, 4, "ID_DTTC").Value = _iDTTC;
                             command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 3;
@@ -1098,15 +1087,12 @@ namespace SENDEMAIL
                                           VALUES(@ID_DTTC,@ID_LOAIMAIL,@NGUOINHAN,@DONGGUICC,@DONGGUIBCC,@TIEUDE,@NGAYGUI,@HTMLCODE,@TRANGTHAI,@MAKS,@THUMAU,@NOIDUNG)";
                         SqlConnection cnn = new SqlConnection(strKetnoi);
                         cnn.Open();
-                        SqlCommand command = new SqlCommand();
-                        command.Connection = cnn;
                         SqlTransaction mySqlTransaction = cnn.BeginTransaction();
-                        command.Transaction = mySqlTransaction;
 
                         sIDTimMaGui = ftn.GetNewIdInTable("TH_EMAIL", "A_TH_EMAIL", "MAKS", _iDTTC.ToString() + ".", "", strKetnoi, 1);
 
                             // Insert some data
-                            command = new SqlCommand(s, cnn, mySqlTransaction);
+                            SqlCommand command = new SqlCommand(s, cnn, mySqlTransaction);
 
                             command.Parameters.Add("@ID_DTTC", SqlDbType.Int, 4, "ID_DTTC").Value = _iDTTC;
                             command.Parameters.Add("@ID_LOAIMAIL", SqlDbType.Int, 4, "ID_LOAIMAIL").Value = 3;
@@ -1135,10 +1121,8 @@ namespace SENDEMAIL
                     }
                     SqlConnection cnn1 = new SqlConnection(strKetnoi);
                     cnn1.Open();
-                    SqlCommand cmmd = new SqlCommand();
-                    cmmd.Connection = cnn1;
+                    SqlCommand cmmd;
                     SqlTransaction mySqlTransaction1 = cnn1.BeginTransaction();
-                    cmmd.Transaction = mySqlTransaction1;
                     try
                     {
                         s = "INSERT INTO TH_EMAIL_KH(J_TH_EMAIL,J_HOSOKHACHHANG) VALUES(@J_TH_EMAIL,@J_HOSOKHACHHANG)";
