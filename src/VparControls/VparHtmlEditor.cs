@@ -721,7 +721,6 @@ namespace VparControls
                 doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                 _html = "<html><body bgColor=\"" + ObjectToString(doc.bgColor) + "\">" + doc.IHTMLDocument2_get_body().innerHTML +
                   "<HR><H5> </SPAN></SPAN></SPAN></B><![endif]><B><a style=\"color: blue; text-decoration: underline; text-underline: single\" href=\"http://www.vendor.example\">Email này được gửi bằng Vpar</a><o:p></o:p></SPAN></B><B style=\"mso-bidi-font-weight: normal\"><SPAN lang=VI style=\"FONT-SIZE: 10pt; LINE-HEIGHT: 115%; FONT-FAMILY: Tahoma\"><o:p></H5></body></html>";
-                string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
                     string src = im.src;
@@ -733,7 +732,7 @@ namespace VparControls
                 doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                 _html = "<html><body bgColor=\"" + ObjectToString(doc.bgColor) + "\">" + doc.IHTMLDocument2_get_body().innerHTML +
                  "<HR><H5> </SPAN></SPAN></SPAN></B><![endif]><B><a style=\"color: blue; text-decoration: underline; text-underline: single\" href=\"http://www.vendor.example\">Email này được gửi bằng Vpar</a><o:p></o:p></SPAN></B><B style=\"mso-bidi-font-weight: normal\"><SPAN lang=VI style=\"FONT-SIZE: 10pt; LINE-HEIGHT: 115%; FONT-FAMILY: Tahoma\"><o:p></H5></body></html>";
-                _html1 = _html;
+                string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
                     string spath = im.src;
@@ -772,7 +771,6 @@ namespace VparControls
                 if (doc == null) CreateNewDocument();
                 doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                 _html = "<html><body bgColor=\"" + ObjectToString(doc.bgColor) + "\">" + doc.IHTMLDocument2_get_body().innerHTML + "</body></html>";
-                string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
                     string src = im.src;
@@ -783,7 +781,7 @@ namespace VparControls
                 }
                 doc = WebZALBEFEN.Document as mshtml.HTMLDocumentClass;
                 _html = "<html><body bgColor=\"" + ObjectToString(doc.bgColor) + "\">" + doc.IHTMLDocument2_get_body().innerHTML + "</body></html>";
-                _html1 = _html;
+                string _html1 = _html;
                 foreach (mshtml.HTMLImg im in doc.images)
                 {
                     string spath = im.src;
@@ -1145,13 +1143,10 @@ namespace VparControls
                         break;
                     case "OPEN":
                         openFileDialog1.ShowDialog();
-                        object Temp = openFileDialog1.FileName;
-                        object NullParam = System.Reflection.Missing.Value;
-
                         break;
                     case "OPENFILE":
                         openFileDialog2.ShowDialog();
-                        Temp = openFileDialog2.FileName;
+                        object Temp = openFileDialog2.FileName;
                         this.sPathFile = openFileDialog2.FileName;
 
                         System.IO.Stream myStream = openFileDialog2.OpenFile();
@@ -1159,7 +1154,7 @@ namespace VparControls
                         imgBinaryData = new byte[FileSize];
                         myStream.Read(imgBinaryData, 0, FileSize);
                         myStream.Close();
-                        NullParam = System.Reflection.Missing.Value;
+                        object NullParam = System.Reflection.Missing.Value;
                         WebZALBEFEN.Navigate2(ref Temp, ref NullParam, ref NullParam, ref NullParam, ref NullParam);
                         break;
                     case "SAVEAS":
